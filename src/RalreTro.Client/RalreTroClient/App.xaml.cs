@@ -1,0 +1,8 @@
+namespace RalreTro {
+
+    /// <summary>
+    /// App
+    /// </summary>
+    public partial class App : global::System.Windows.Application {
+    }
+}

@@ -1,0 +1,13 @@
+namespace RalreTro.Services;
+
+public enum AppScreen
+{
+    Login,
+    Otp,
+    PinSetup,
+    PinUnlock,
+    Portal,
+    ApiKeys,
+    Journal,
+    Message,
+}
