@@ -7,7 +7,7 @@ public enum AppScreen
     PinSetup,
     PinUnlock,
     Portal,
-    ApiKeys,
+    Keys,
     Journal,
     Message,
 }
