@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using PortalStub;
 
 namespace RalreTro.Tests;
 
@@ -12,4 +15,25 @@ internal static class TestEnvironment
 
 // Тесты, которые сохраняют сессию, делят один файл и не идут параллельно.
 [CollectionDefinition("Session")]
-public sealed class SessionCollection;
+public sealed class SessionCollection : ICollectionFixture<PortalFixture>;
+
+// Заглушка портала из stubs/PortalStub на свободном порту loopback; её «почта» — Mail.
+public sealed class PortalFixture : IDisposable
+{
+    private readonly PortalServer _server;
+
+    public PortalFixture()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        _server = PortalServer.Start(port, Path.Combine(AppContext.BaseDirectory, "portal.json"), Mail);
+        Url = $"http://127.0.0.1:{port}/";
+    }
+
+    public string Url { get; }
+    public StringWriter Mail { get; } = new();
+
+    public void Dispose() => _server.Dispose();
+}

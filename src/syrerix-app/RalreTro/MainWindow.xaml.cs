@@ -556,17 +556,17 @@ public partial class MainWindow : Window
         OtpBox.Text = "";
         UnlockBox.Password = "";
         Show(AppScreen.Login);
+        try
+        {
+            await _api.LogoutAsync();
+        }
+        catch { }
         _store.Clear();
         if (_webReady)
         {
             Portal.CoreWebView2.CookieManager.DeleteAllCookies();
             Portal.CoreWebView2.Navigate("about:blank");
         }
-        try
-        {
-            await _api.LogoutAsync();
-        }
-        catch { }
         _logoutRunning = false;
     }
 
