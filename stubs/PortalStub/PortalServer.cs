@@ -1,6 +1,7 @@
 // Заглушка API портала rusmobile (<портал>api/index.php?/rusmobile/<метод>), которую зовёт ApiClient.
 // Участники, ключи и сообщения — в portal.json (читается при каждом запросе), коды и токены — в памяти.
 // Письмо с кодом входа пишется в переданный TextWriter: это её почта.
+using System.Collections.Specialized;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
@@ -91,7 +92,7 @@ public sealed class PortalServer : IDisposable
         }
     }
 
-    private JsonObject Login(JsonNode data, System.Collections.Specialized.NameValueCollection form)
+    private JsonObject Login(JsonNode data, NameValueCollection form)
     {
         var member = Member(data, form["email"] ?? "");
         if (member == null || (string?)member["password"] != form["password"])
@@ -105,7 +106,7 @@ public sealed class PortalServer : IDisposable
         return new JsonObject { ["login_token"] = loginToken };
     }
 
-    private JsonObject Verify(JsonNode data, System.Collections.Specialized.NameValueCollection form)
+    private JsonObject Verify(JsonNode data, NameValueCollection form)
     {
         var loginToken = form["login_token"] ?? "";
         if (!_pending.TryGetValue(loginToken, out var pending))
@@ -134,7 +135,7 @@ public sealed class PortalServer : IDisposable
     private static JsonArray Cookies(string loginKey) =>
         new(new JsonObject { ["name"] = "ips4_login_key", ["value"] = loginKey, ["domain"] = "portal.example", ["path"] = "/" });
 
-    private static System.Collections.Specialized.NameValueCollection Form(HttpListenerRequest req)
+    private static NameValueCollection Form(HttpListenerRequest req)
     {
         using var reader = new StreamReader(req.InputStream, Encoding.UTF8);
         return HttpUtility.ParseQueryString(reader.ReadToEnd());
