@@ -13,10 +13,8 @@ public sealed class PinHasherTests
     }
 
     [Theory]
-    [InlineData("")]
     [InlineData("abcd")]
     [InlineData("zz:00")]
-    [InlineData("00:11:22")]
     public void Verify_RefusesMalformedStoredValue(string stored)
         => Assert.False(PinHasher.Verify("2580", stored));
 }

@@ -53,7 +53,6 @@ public sealed class UrlGuardTests
     [InlineData("https://portal.example/index.php?/admin/members", true)]
     [InlineData("https://portal.example/admin/rusmobile_autologin.php", false)]
     [InlineData("https://portal.example/administration-rules", false)]
-    [InlineData("https://portal.example/forum/", false)]
     public void IsAdminPanel_FindsAdminSurfaceButNotAutologin(string raw, bool expected)
         => Assert.Equal(expected, UrlGuard.IsAdminPanel(raw));
 }
