@@ -14,8 +14,8 @@ public sealed class UrlGuardTests
     [InlineData("не адрес", null)]
     [InlineData("https://portal.example/admin/index.php", "https://portal.example/")]
     [InlineData("https://portal.example/acplogin.php", "https://portal.example/")]
-    public void IsPortalUrl_AcceptsOnlyHttpsPortalAndSendsAdminToRoot(string raw, string? expected)
-        => Assert.Equal(expected, UrlGuard.IsPortalUrl(raw));
+    public void TrustedPortalUrl_AcceptsOnlyHttpsPortalAndSendsAdminToRoot(string raw, string? expected)
+        => Assert.Equal(expected, UrlGuard.TrustedPortalUrl(raw));
 
     [Theory]
     [InlineData(".Portal.example", "ips4_member_id", "5", true)]

@@ -63,7 +63,7 @@ public sealed class ApiClient
         var cs = ParseCookies(j);
         if (cs.Count > 0) _store.Data.Cookies = cs;
         _store.Save();
-        return UrlGuard.IsPortalUrl(Str(j, "web_login"));
+        return UrlGuard.TrustedPortalUrl(Str(j, "web_login"));
     }
 
     public async Task<List<ApiKeyItem>> KeysAsync()

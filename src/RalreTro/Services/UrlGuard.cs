@@ -11,7 +11,7 @@ public static class UrlGuard
         return h == Host || h.EndsWith(".portal.example", StringComparison.Ordinal);
     }
 
-    public static string? IsPortalUrl(string? raw)
+    public static string? TrustedPortalUrl(string? raw)
     {
         if (string.IsNullOrWhiteSpace(raw)) return null;
         if (!Uri.TryCreate(raw.Trim(), UriKind.Absolute, out var u)) return null;

@@ -286,12 +286,12 @@ public partial class MainWindow : Window
         core.NewWindowRequested += (_, args) =>
         {
             args.Handled = true;
-            var url = UrlGuard.IsPortalUrl(args.Uri);
+            var url = UrlGuard.TrustedPortalUrl(args.Uri);
             if (url != null) core.Navigate(url);
         };
         core.DownloadStarting += (_, args) =>
         {
-            if (UrlGuard.IsPortalUrl(args.DownloadOperation.Uri) == null)
+            if (UrlGuard.TrustedPortalUrl(args.DownloadOperation.Uri) == null)
                 args.Cancel = true;
         };
         _webReady = true;
@@ -318,7 +318,7 @@ public partial class MainWindow : Window
             if (UrlGuard.IsAdminPanel(e.Uri))
             {
                 e.Cancel = true;
-                var home = UrlGuard.IsPortalUrl(_portal) ?? "https://ralretro.example/";
+                var home = UrlGuard.TrustedPortalUrl(_portal) ?? "https://ralretro.example/";
                 Dispatcher.BeginInvoke(() =>
                 {
                     if (_webReady) Portal.CoreWebView2.Navigate(home);
