@@ -170,7 +170,7 @@ public sealed class ApiClient
             {
                 Name = Str(e, "name"),
                 Value = Str(e, "value"),
-                Domain = string.IsNullOrWhiteSpace(Str(e, "domain")) ? "portal.example" : Str(e, "domain"),
+                Domain = string.IsNullOrWhiteSpace(Str(e, "domain")) ? UrlGuard.Host : Str(e, "domain"),
                 Path = string.IsNullOrWhiteSpace(Str(e, "path")) ? "/" : Str(e, "path"),
             };
             // Домен, имя и значение приходят с сервера — не доверяем им на слово.
@@ -218,7 +218,7 @@ public sealed class PortalCookie
 {
     public string Name { get; set; } = "";
     public string Value { get; set; } = "";
-    public string Domain { get; set; } = "portal.example";
+    public string Domain { get; set; } = UrlGuard.Host;
     public string Path { get; set; } = "/";
 }
 

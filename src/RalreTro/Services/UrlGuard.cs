@@ -8,7 +8,7 @@ public static class UrlGuard
     public static bool IsPortalHost(string host)
     {
         var h = (host ?? "").Trim().ToLowerInvariant();
-        return h == Host || h.EndsWith(".portal.example", StringComparison.Ordinal);
+        return h == Host || h.EndsWith("." + Host, StringComparison.Ordinal);
     }
 
     public static string? TrustedPortalUrl(string? raw)
@@ -30,7 +30,7 @@ public static class UrlGuard
     public static bool CookieAllowed(PortalCookie cookie)
     {
         var domain = cookie.Domain.Trim().TrimStart('.').ToLowerInvariant();
-        if (domain != Host && !domain.EndsWith(".portal.example", StringComparison.Ordinal))
+        if (domain != Host && !domain.EndsWith("." + Host, StringComparison.Ordinal))
             return false;
         if (cookie.Name.Length < 1 || cookie.Name.Length > 80) return false;
         foreach (var c in cookie.Name)
