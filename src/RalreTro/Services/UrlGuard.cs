@@ -43,7 +43,7 @@ public static class UrlGuard
     }
 
     // Выход через /logout или do=logout на портале (но не в /admin).
-    public static bool IsLogoutUrl(string raw)
+    public static bool IsLogoutUrl(string? raw)
     {
         if (!Uri.TryCreate(raw ?? "", UriKind.Absolute, out var u)) return false;
         if (!IsPortalHost(u.Host)) return false;
@@ -54,7 +54,7 @@ public static class UrlGuard
         return false;
     }
 
-    public static bool IsAdminPanel(string raw)
+    public static bool IsAdminPanel(string? raw)
     {
         if (!Uri.TryCreate(raw ?? "", UriKind.Absolute, out var u)) return false;
         var path = u.AbsolutePath.ToLowerInvariant();
