@@ -7,7 +7,6 @@ using System.Linq;
 using Microsoft.Web.WebView2.Core;
 using RalreTro.Services;
 using Windows.Security.Credentials.UI;
-using RalreTro;
 
 namespace RalreTro;
 
@@ -160,8 +159,7 @@ public partial class MainWindow : Window
     {
         var pin = PinBox.Password;
         var confirm = PinConfirmBox.Password;
-        var fourSix = pin.Length is >= 4 and <= 6;
-        if (!fourSix || pin.Any(c => !char.IsDigit(c)))
+        if (pin.Length is < 4 or > 6 || pin.Any(c => !char.IsDigit(c)))
         {
             AuthError.Text = "PIN — 4–6 цифр";
             return;
@@ -413,12 +411,11 @@ public partial class MainWindow : Window
         await Task.CompletedTask;
     }
 
-    private async void Back_Click(object sender, RoutedEventArgs e)
+    private void Back_Click(object sender, RoutedEventArgs e)
     {
         if (!_webReady) return;
         if (Portal.CoreWebView2.CanGoBack) Portal.CoreWebView2.GoBack();
         else Portal.CoreWebView2.Navigate(_portal);
-        await Task.CompletedTask;
     }
 
     private void Mail_Click(object sender, RoutedEventArgs e)
@@ -460,11 +457,10 @@ public partial class MainWindow : Window
                         }
                     }
                 };
-                var captured = item;
                 row.MouseLeftButtonUp += (_, _) =>
                 {
                     MessageTitle.Text = title;
-                    MessageBody.Text = captured.Body;
+                    MessageBody.Text = item.Body;
                     Show(AppScreen.Message);
                 };
                 ListItems.Children.Add(row);
@@ -501,10 +497,9 @@ public partial class MainWindow : Window
                     Foreground = System.Windows.Media.Brushes.White,
                     BorderThickness = new Thickness(0)
                 };
-                var key = item.Key;
                 copy.Click += (_, _) =>
                 {
-                    Clipboard.SetText(key);
+                    Clipboard.SetText(item.Key);
                     copy.Content = "Скопировано";
                 };
                 DockPanel.SetDock(copy, Dock.Right);
