@@ -1,8 +1,7 @@
-namespace RalreTro {
+using System.Windows;
 
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : global::System.Windows.Application {
-    }
+namespace RalreTro;
+
+public partial class App : Application
+{
 }
