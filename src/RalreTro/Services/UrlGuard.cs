@@ -30,8 +30,7 @@ public static class UrlGuard
     public static bool CookieAllowed(PortalCookie cookie)
     {
         var domain = cookie.Domain.Trim().TrimStart('.').ToLowerInvariant();
-        if (domain != Host && !domain.EndsWith("." + Host, StringComparison.Ordinal))
-            return false;
+        if (!IsPortalHost(domain)) return false;
         if (cookie.Name.Length < 1 || cookie.Name.Length > 80) return false;
         foreach (var c in cookie.Name)
             if (!(char.IsAsciiLetterOrDigit(c) || c == '-' || c == '.' || c == '_'))
